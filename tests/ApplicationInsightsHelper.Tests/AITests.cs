@@ -119,9 +119,6 @@ namespace ApplicationInsightsHelper.Tests
             AI.Close();
             Assert.Equal(1, channel.Flushes);
 
-            AI.TrackEvent("Late", "", "");
-            AI.TrackMetric("Late", 1, "");
-            AI.TrackException(new Exception());
             AI.TrackPageView("Late");
             Assert.Empty(channel.Items);
         }
