@@ -25,12 +25,15 @@ namespace ApplicationInsightsHelper
         public AI() { }
 
         /// <summary>
-        /// Any instance being finalized flushes and clears the shared static client, even if other
-        /// code is still tracking through it.
+        /// An instance finalized as the process shuts down flushes and clears the shared static
+        /// client; one collected while the application runs leaves it open.
         /// </summary>
         ~AI()
         {
-            Close();
+            if (Environment.HasShutdownStarted)
+            {
+                Close();
+            }
         }
 
         public static void Open(string key, string version, string build, string servercode, string usertype, string cachedir, string customproperties)

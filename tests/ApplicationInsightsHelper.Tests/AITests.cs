@@ -54,6 +54,10 @@ namespace ApplicationInsightsHelper.Tests
         public void OpenSetsSessionAndPropertiesOnEveryItem()
         {
             Open();
+            // An instance that is collected while the application runs leaves the client open.
+            new AI();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             AI.TrackPageView("Start");
 
             ITelemetry item = Assert.Single(channel.Items);
