@@ -226,12 +226,9 @@ namespace ApplicationInsightsHelper
 
         public static void Close()
         {
-            if (tc != null)
-            {
-                // Flush only queues sending; the sleep gives the channel time to transmit before
-                // the process can exit.
-                tc.Flush();
-            }
+            // Flush only queues sending; the sleep gives the channel time to transmit before
+            // the process can exit.
+            tc?.Flush();
             // The one-second wait happens even when no client is open.
             Thread.Sleep(1000);
             tc = null;
@@ -288,10 +285,7 @@ namespace ApplicationInsightsHelper
                 dictMetrics = new Dictionary<string, double>();
             }
 
-            if (tc != null)
-            {
-                tc.TrackEvent(eventName, dictProps, dictMetrics);
-            }
+            tc?.TrackEvent(eventName, dictProps, dictMetrics);
         }
 
         public static void TrackMetric(string metricName, double value, string properties)
@@ -308,26 +302,17 @@ namespace ApplicationInsightsHelper
                 dictProps = new Dictionary<string, string>();
             }
 
-            if (tc != null)
-            {
-                tc.TrackMetric(metricName, value, dictProps);
-            }
+            tc?.TrackMetric(metricName, value, dictProps);
         }
 
         public static void TrackException(Exception ex)
         {
-            if (tc != null)
-            {
-                tc.TrackException(ex);
-            }
+            tc?.TrackException(ex);
         }
 
         public static void TrackPageView(string pageName)
         {
-            if (tc != null)
-            {
-                tc.TrackPageView(pageName);
-            }
+            tc?.TrackPageView(pageName);
         }
     }
 }
