@@ -84,18 +84,20 @@ namespace ApplicationInsightsHelper
                     // Registry values are read after WMI, so OSVersion here replaces the WMI
                     // version. GetValue returns null for a missing value, so a missing ReleaseId
                     // throws after ProductName and version are already set.
-                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
-                    if (regKey != null)
+                    using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false))
                     {
-                        OSProductName = regKey.GetValue("ProductName").ToString();
-                        OSVersion = regKey.GetValue("CurrentMajorVersionNumber").ToString() + "." + regKey.GetValue("CurrentMinorVersionNumber").ToString() + "." + regKey.GetValue("CurrentBuildNumber").ToString();
-                        OSReleaseId = regKey.GetValue("ReleaseId").ToString();
-                        // Builds a caption from the registry only when WMI returned nothing.
-                        if (OSCaption.Length == 0)
+                        if (regKey != null)
                         {
-                            OSCaption = "Microsoft " + OSProductName + " " + OSVersion;
+                            OSProductName = regKey.GetValue("ProductName").ToString();
+                            OSVersion = regKey.GetValue("CurrentMajorVersionNumber").ToString() + "." + regKey.GetValue("CurrentMinorVersionNumber").ToString() + "." + regKey.GetValue("CurrentBuildNumber").ToString();
+                            OSReleaseId = regKey.GetValue("ReleaseId").ToString();
+                            // Builds a caption from the registry only when WMI returned nothing.
+                            if (OSCaption.Length == 0)
+                            {
+                                OSCaption = "Microsoft " + OSProductName + " " + OSVersion;
+                            }
+                            bHaveOsInfo = true;
                         }
-                        bHaveOsInfo = true;
                     }
                 }
                 catch { }
