@@ -3,7 +3,6 @@ using Microsoft.ApplicationInsights.Extensibility;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
@@ -76,7 +75,7 @@ namespace ApplicationInsightsHelper
                         OSVersion = info["Version"].ToString();
                         OSCaption = OSCaption + " " + OSVersion;
                         bHaveOsInfo = true;
-                    };
+                    }
                 }
                 catch { }
                 try
@@ -127,7 +126,7 @@ namespace ApplicationInsightsHelper
                 {
                     CultureInfo ci = CultureInfo.InstalledUICulture;
                     tc.Context.Properties.Add("OSLanguage", ci.EnglishName);
-                    CultureInfo ui = System.Threading.Thread.CurrentThread.CurrentCulture;
+                    CultureInfo ui = Thread.CurrentThread.CurrentCulture;
                     tc.Context.Properties.Add("UserLanguage", ui.EnglishName);
                 }
                 catch { }
@@ -135,8 +134,7 @@ namespace ApplicationInsightsHelper
                 // Display information
                 try
                 {
-                    Screen[] sc;
-                    sc = Screen.AllScreens;
+                    Screen[] sc = Screen.AllScreens;
                     // Per-screen keys are numbered from 1, giving ScreenWidth1/ScreenHeight1 for
                     // the first screen, to match ScreenCount.
                     tc.Context.Properties.Add("ScreenCount", sc.Length.ToString());
@@ -194,7 +192,7 @@ namespace ApplicationInsightsHelper
                 try
                 {
                     int coreCount = 0;
-                    foreach (var item in new System.Management.ManagementObjectSearcher("Select * from Win32_Processor").Get())
+                    foreach (var item in new ManagementObjectSearcher("Select * from Win32_Processor").Get())
                     {
                         coreCount += int.Parse(item["NumberOfCores"].ToString());
                     }
