@@ -124,10 +124,10 @@ namespace ApplicationInsightsHelper
                 // OS language
                 try
                 {
-                    CultureInfo ci = CultureInfo.InstalledUICulture;
-                    tc.Context.Properties.Add("OSLanguage", ci.EnglishName);
-                    CultureInfo ui = Thread.CurrentThread.CurrentCulture;
-                    tc.Context.Properties.Add("UserLanguage", ui.EnglishName);
+                    CultureInfo osCulture = CultureInfo.InstalledUICulture;
+                    tc.Context.Properties.Add("OSLanguage", osCulture.EnglishName);
+                    CultureInfo userCulture = Thread.CurrentThread.CurrentCulture;
+                    tc.Context.Properties.Add("UserLanguage", userCulture.EnglishName);
                 }
                 catch { }
 
