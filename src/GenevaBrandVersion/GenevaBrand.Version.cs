@@ -28,7 +28,7 @@ namespace GenevaBrandVersion {
 		public const string LANTARIO_VER_COMMENTS = "Built on buildhost.example at 23/08/2018 using changeset 704451";
 		public const string LANTARIO_VER_FULL = "2019.10.0.-514";
 		/// <summary>
-		/// Check year and month hold -1, which the shown code leaves with no meaning.
+		/// Check year and month hold -1; nothing in this project reads them.
 		/// </summary>
 		public const int LANTARIO_VER_CHK_YEAR = -1;
 		public const int LANTARIO_VER_CHK_MONTH = -1;
